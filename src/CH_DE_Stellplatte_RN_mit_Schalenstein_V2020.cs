@@ -45,13 +45,6 @@ namespace Subassembly
                     if (proxyFileTime < templateFileTime)
                         needCompileFile = true;
                 }
-                else
-                {
-                    // The proxy exists but the template does not, so this returns before
-                    // InitializeMethods runs. The cached members stay null, and every public
-                    // method then throws NullReferenceException.
-                    return;
-                }
             }
             
             if (needCompileFile)
