@@ -76,8 +76,7 @@ namespace Subassembly
         
         private static void InitializeMethods(string dllFile)
         {
-            // Load and reflection failures are swallowed, so any failure leaves the fields null
-            // and surfaces only at the first call.
+            // Load and reflection failures escape the static constructor with their cause.
             try
             {
                 var asmProxy = Assembly.LoadFrom(dllFile);
@@ -90,8 +89,9 @@ namespace Subassembly
                 _GetOutputParametersMethod = subassemblyType.GetMethod("GetOutputParameters");
                 _subassemblyProxy = Activator.CreateInstance(subassemblyType);
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                throw new ApplicationException("Failed to load proxy assembly!", exception);
             }
         }
         
