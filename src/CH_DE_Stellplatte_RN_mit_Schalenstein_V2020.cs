@@ -57,10 +57,7 @@ namespace Subassembly
                 renameCsText = renameCsText.Replace("%Version_Proxy%", "13.0.613.0");
                 
                 
-                string dll1 = "System.Windows.Forms.dll";
-                string dll2 = "Microsoft.CSharp.dll";
-                string dll3 = "System.dll";
-                string[] dllArray = { dll1, dll2, dll3 };
+                string[] dllArray = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
                 
                 // The old proxy is deleted before compiling. If compilation fails, no proxy is
                 // left, and the exception escapes the static constructor. This type then stays
